@@ -94,7 +94,9 @@ public class LauncherTests
     public void ReplacesTheExtractedJarOnlyWhenOlderThanTheExecutable()
     {
         string tmp = Directory.CreateTempSubdirectory().FullName;
-        var java = ("JAVA_HOME", Path.GetDirectoryName(Path.GetDirectoryName(FakeJava(Path.Combine(tmp, "home/bin/java.exe"), Path.Combine(tmp, "args"))))!);
+        string home = Path.Combine(tmp, "home");
+        FakeJava(Path.Combine(home, "bin/java.exe"), Path.Combine(tmp, "args"));
+        var java = ("JAVA_HOME", home);
         Run(tmp, Exe, null, java);
         string jar = ExtractedJar(tmp);
         byte[] carried = File.ReadAllBytes(jar);
