@@ -4,16 +4,17 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Each test starts the built launcher under mono, as a user does, with a fresh TMPDIR.
+// Each test starts the built launcher under mono, as a user does, with a fresh TMPDIR as its
+// current folder (where the install folders are looked for under Mono).
 [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public class LauncherTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/Program.exe");
 
-    static (int Code, string Output) Run(string tmp, string exe, string? cwd = null, params (string Name, string Value)[] env)
+    static (int Code, string Output) Run(string tmp, string exe, params (string Name, string Value)[] env)
     {
-        var info = new ProcessStartInfo("mono") { RedirectStandardOutput = true, WorkingDirectory = cwd ?? tmp };
+        var info = new ProcessStartInfo("mono") { RedirectStandardOutput = true, WorkingDirectory = tmp };
         info.ArgumentList.Add(exe);
         info.Environment["TMPDIR"] = tmp;
         info.Environment.Remove("JAVA_HOME");
@@ -49,13 +50,13 @@ public class LauncherTests
         string tmp = Directory.CreateTempSubdirectory().FullName;
         var jre = ("JAVA_HOME", Path.Combine(Root, "stubs/jre"));
 
-        var (code, output) = Run(tmp, Exe, null, jre);
+        var (code, output) = Run(tmp, Exe, jre);
 
         Assert.Equal(0, code);
         ExtractedJar(tmp);
         Assert.Matches(@"classifier=\S+ threads=1 ", output);
         Assert.Contains(" dir=" + Path.GetDirectoryName(Exe), output);
-        Assert.Contains("threads=3 ", Run(tmp, Exe, null, jre, ("WP_MAX_THREADS", "3")).Output);
+        Assert.Contains("threads=3 ", Run(tmp, Exe, jre, ("WP_MAX_THREADS", "3")).Output);
     }
 
     [Fact]
@@ -79,7 +80,7 @@ public class LauncherTests
 
         foreach (string java in order)
         {
-            var (code, _) = Run(tmp, exe, tmp, ("JAVA_HOME", Path.Combine(tmp, "home")), ("PATH", path));
+            var (code, _) = Run(tmp, exe, ("JAVA_HOME", Path.Combine(tmp, "home")), ("PATH", path));
 
             Assert.Equal(3, code);
             string[] received = File.ReadAllLines(args);
@@ -97,18 +98,18 @@ public class LauncherTests
         string home = Path.Combine(tmp, "home");
         FakeJava(Path.Combine(home, "bin/java.exe"), Path.Combine(tmp, "args"));
         var java = ("JAVA_HOME", home);
-        Run(tmp, Exe, null, java);
+        Run(tmp, Exe, java);
         string jar = ExtractedJar(tmp);
         byte[] carried = File.ReadAllBytes(jar);
         DateTime exeTime = File.GetLastWriteTimeUtc(Exe);
 
         File.WriteAllText(jar, "newer");
         File.SetLastWriteTimeUtc(jar, exeTime.AddMinutes(1));
-        Run(tmp, Exe, null, java);
+        Run(tmp, Exe, java);
         Assert.Equal("newer", File.ReadAllText(jar));
 
         File.SetLastWriteTimeUtc(jar, exeTime.AddMinutes(-1));
-        Run(tmp, Exe, null, java);
+        Run(tmp, Exe, java);
         Assert.Equal(carried, File.ReadAllBytes(jar));
     }
 }
