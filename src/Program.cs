@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 class TalePainterLauncher
@@ -55,15 +56,19 @@ class TalePainterLauncher
                         return 1;
                     }
 
-                    // FileMode.Create truncates an older jar left at the same path, so no stale
-                    // bytes remain past the new length.
-                    using (var fileStream = new FileStream(jarPath, FileMode.Create, FileAccess.Write))
+                    // The copy goes to a part file that takes the jar's name only once complete, so
+                    // an interrupted extraction leaves no truncated jar to be taken as current.
+                    // FileMode.Create truncates a part file left by such a run.
+                    string partPath = jarPath + ".part";
+                    using (var fileStream = new FileStream(partPath, FileMode.Create, FileAccess.Write))
                     {
                         byte[] buffer = new byte[81920];
                         int read;
                         while ((read = resourceStream.Read(buffer, 0, buffer.Length)) > 0)
                             fileStream.Write(buffer, 0, read);
                     }
+                    File.Delete(jarPath);
+                    File.Move(partPath, jarPath);
                 }
             }
         }
@@ -194,8 +199,13 @@ class TalePainterLauncher
             // An unreadable folder is skipped and the search goes on.
             try
             {
-                // Names sort descending, so "jdk-21" is tried before "jdk-17".
-                foreach (var dir in Directory.GetDirectories(searchDir).OrderByDescending(d => d))
+                // Folders sort by the Java version in their names (the first number, or the one
+                // after "1." as in "jdk1.8.0_301"), newest first, so "jdk-21" is tried before
+                // "jdk-17" and both before "jdk-8"; names sort descending within a version.
+                foreach (var dir in Directory.GetDirectories(searchDir)
+                    .OrderByDescending(d => int.Parse(
+                        "0" + Regex.Match(Path.GetFileName(d), @"(?:1\.)?(\d+)").Groups[1].Value))
+                    .ThenByDescending(d => d))
                 {
                     string candidate = Path.Combine(dir, "bin", "java.exe");
                     if (File.Exists(candidate))

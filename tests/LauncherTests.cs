@@ -76,6 +76,7 @@ public class LauncherTests
             FakeJava(Path.Combine(tmp, "Java/jdk-21/bin/java.exe"), args),
         };
         FakeJava(Path.Combine(tmp, "Java/jdk-17/bin/java.exe"), args);
+        FakeJava(Path.Combine(tmp, "Java/jdk-8/bin/java.exe"), args);
         string path = Path.Combine(Root, "stubs") + ":" + Path.Combine(tmp, "path") + ":" + Environment.GetEnvironmentVariable("PATH");
 
         foreach (string java in order)
@@ -98,9 +99,17 @@ public class LauncherTests
         string home = Path.Combine(tmp, "home");
         FakeJava(Path.Combine(home, "bin/java.exe"), Path.Combine(tmp, "args"));
         var java = ("JAVA_HOME", home);
+        // A run stopped partway through the copy, here by a file-size limit below the jar's size,
+        // leaves no truncated jar that the next run takes as current.
+        var stopped = new ProcessStartInfo("bash", new[] { "-c", "ulimit -f 1; exec mono \"$0\"", Exe })
+            { WorkingDirectory = tmp };
+        stopped.Environment["TMPDIR"] = tmp;
+        stopped.Environment["MONO_DISABLE_SHARED_AREA"] = "1";
+        Process.Start(stopped)!.WaitForExit();
         Run(tmp, Exe, java);
         string jar = ExtractedJar(tmp);
-        byte[] carried = File.ReadAllBytes(jar);
+        byte[] carried = File.ReadAllBytes(Path.Combine(Root, "src/obj/TPGUI-full.jar"));
+        Assert.Equal(carried, File.ReadAllBytes(jar));
         DateTime exeTime = File.GetLastWriteTimeUtc(Exe);
 
         File.WriteAllText(jar, "newer");
